@@ -18,7 +18,7 @@ namespace Microsoft.Extensions.DependencyInjection
 		/// <returns></returns>
 		public static IServiceCollection AddOpenApiDoc(this IServiceCollection services, Action<OpenApiOptions> action = null)
 		{
-			services.AddOpenApi();
+			services.AddOpenApi(action ?? (_ => { }));
 			return services;
 		}
 
@@ -30,6 +30,62 @@ namespace Microsoft.Extensions.DependencyInjection
 		{
 			// The document is exposed at /api/{documentName}.json, e.g. /api/v1.json.
 			app.MapOpenApi("/api/{documentName}.json");
+		}
+
+		/// <summary>
+		/// 添加 Swagger 文档相关配置
+		/// </summary>
+		/// <param name="services"></param>
+		/// <param name="action"></param>
+		/// <returns></returns>
+		public static IServiceCollection AddSwaggerDoc(this IServiceCollection services, Action<SwaggerOptions> action = null)
+		{
+			SwaggerOptions options = new SwaggerOptions();
+			action?.Invoke(options);
+			options.AddSwaggerDocs();
+			AutoConfig.Init();
+			services.AddSingleton(options);
+			services.AddSwaggerGen(c =>
+			{
+				foreach (var doc in options.SwaggerDocs)
+				{
+					c.SwaggerDoc(doc.Key, doc.Value);
+				}
+				if (options.IgnoreObsolete)
+				{
+					c.IgnoreObsoleteActions();
+				}
+				if (options.Security)
+				{
+					c.AddSecurityDefinition("Bearer", options.SecurityScheme);
+					c.AddSecurityRequirement(_ => options.SecurityRequirement);
+				}
+				c.OperationFilter<AuthResponsesOperationFilter>();
+			});
+			return services;
+		}
+
+		/// <summary>
+		/// 启用 Swagger 文档相关配置
+		/// </summary>
+		/// <param name="app"></param>
+		public static void UseSwaggerDoc(this WebApplication app)
+		{
+			SwaggerOptions options = app.Services.GetRequiredService<SwaggerOptions>();
+			app.UseSwagger();
+			// Serves wwwroot/swagger-ui/custom.css, written by AutoConfig.
+			app.UseStaticFiles();
+			app.UseSwaggerUI(c =>
+			{
+				c.RoutePrefix = options.RoutePrefix;
+				foreach (var doc in options.SwaggerDocs)
+				{
+					c.SwaggerEndpoint($"/swagger/{doc.Key}/swagger.json", doc.Key);
+				}
+				c.DocExpansion(options.Expansion);
+				c.MaxDisplayedTags(options.MaxTags);
+				c.InjectStylesheet("/swagger-ui/custom.css");
+			});
 		}
 	}
 }

@@ -44,6 +44,9 @@ namespace Microsoft.Extensions.DependencyInjection
 				throw new Exception("请在 appsettings.json 中配置 JwtBearer 相关参数");
 			}
 
+			// UseJwtAuthentication always adds the licence middleware, which needs the memory cache.
+			services.AddMemoryCache();
+
 			if (authOptions.JwtBearer.IsEnabled)
 			{
 				//配置认证

@@ -14,7 +14,7 @@ namespace Rapid.ApiExtensions.Swagger
     /// <summary>
     /// Edits the host project file, creates wwwroot with the documentation page styles and a start
     /// page, and rewrites launch profiles. Every step only runs when the output directory lies
-    /// under a "\bin" folder next to a matching .csproj.
+    /// under a "bin" folder next to a matching .csproj.
     /// </summary>
     internal class AutoConfig
     {
@@ -22,9 +22,7 @@ namespace Rapid.ApiExtensions.Swagger
         {
             var host_name = Assembly.GetEntryAssembly().GetName().Name;
             var domain = AppContext.BaseDirectory;
-            // Only a backslash path is matched, so on a path using forward slashes this returns
-            // early and nothing is touched.
-            int bin = domain.LastIndexOf("\\bin");
+            int bin = domain.LastIndexOf(Path.DirectorySeparatorChar + "bin");
             if (bin < 0) return;
             var host_path = domain[..bin];
             var csproj_path = Path.Combine(host_path, $"{host_name}.csproj");
@@ -119,7 +117,7 @@ namespace Rapid.ApiExtensions.Swagger
                 File.WriteAllBytesAsync(path, content);
             }
             // Editing: profiles\IIS Express\launchUrl; profiles\http\launchUrl; profiles\https\launchUrl; profiles\Docker\launchUrl.
-            path = Path.Combine(host_path, "Properties\\launchSettings.json");
+            path = Path.Combine(host_path, "Properties", "launchSettings.json");
             if (File.Exists(path))
             {
                 bool toSave = false;
