@@ -43,7 +43,7 @@ public class DashboardController : ControllerBase
 {
     /// <summary>Answers the LicenseInfo item that LicenseMiddleware leaves.</summary>
     [HttpGet("license")]
-    public object License() => HttpContext.Items["LicenseInfo"];
+    public IActionResult License() => Ok(HttpContext.Items["LicenseInfo"]);
 }
 
 [ApiController]

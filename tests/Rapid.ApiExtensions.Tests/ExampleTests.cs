@@ -4,6 +4,8 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -96,7 +98,7 @@ public class ExampleTests(ExampleFactory factory) : IClassFixture<ExampleFactory
         await Get("/api/user", (await Login(42, 2)).AccessToken);
 
         Assert.Contains(factory.Logs, entry => entry.EndsWith("GET /api/user account 42 code 200"));
-        Assert.Contains(factory.Logs, entry => entry.EndsWith("POST /api/authorization/login account 0 code 200"));
+        Assert.Contains(factory.Logs, entry => entry.EndsWith("POST /api/authorization/login account 42 code 200"));
     }
 
     [Fact]
@@ -148,5 +150,49 @@ public class OpenApiDocTests
         var document = await app.GetTestClient().GetFromJsonAsync<JsonElement>("/api/v1.json");
 
         Assert.Equal("Caller's title", document.GetProperty("info").GetProperty("title").GetString());
+    }
+}
+
+/// <summary>Holds the first request after the base filter has run until a second request through the same attribute is done.</summary>
+internal class HoldingLogFilterAttribute : LogFilterAttribute
+{
+    public static readonly TaskCompletionSource FirstHeld = new(TaskCreationOptions.RunContinuationsAsynchronously), SecondDone = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public static readonly ConcurrentDictionary<string, string> Logged = new();
+
+    public override async Task OnResultExecutionAsync(ResultExecutingContext context, ResultExecutionDelegate next)
+    {
+        string path = context.HttpContext.Request.Path;
+        if (path == "/second") await FirstHeld.Task;
+        await base.OnResultExecutionAsync(context, next);
+        if (path == "/first") { FirstHeld.SetResult(); await SecondDone.Task; }
+        else SecondDone.SetResult();
+        Logged[path] = LogInfo.Path;
+    }
+}
+
+[HoldingLogFilter]
+public class HoldingController : ControllerBase
+{
+    [HttpGet("first"), HttpGet("second")]
+    public IActionResult Get() => Ok(null);
+}
+
+public class LogFilterTests
+{
+    [Fact]
+    public async Task Log_filter_attribute_keeps_each_concurrent_requests_own_entry()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        builder.Services.AddControllers().AddApplicationPart(typeof(HoldingController).Assembly);
+        await using var app = builder.Build();
+        app.MapControllers();
+        await app.StartAsync();
+        var client = app.GetTestClient();
+
+        await Task.WhenAll(client.GetAsync("/first"), client.GetAsync("/second"));
+
+        Assert.Equal("/first", HoldingLogFilterAttribute.Logged["/first"]);
+        Assert.Equal("/second", HoldingLogFilterAttribute.Logged["/second"]);
     }
 }

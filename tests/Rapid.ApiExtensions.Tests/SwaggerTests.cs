@@ -75,7 +75,7 @@ public class SwaggerTests
     }
 
     [Fact]
-    public void SecurityRequirements_replaces_security_only_for_an_action_level_Authorize()
+    public void SecurityRequirements_sets_the_bearer_requirement_only_for_an_action_level_Authorize()
     {
         var existing = new List<OpenApiSecurityRequirement> { new() };
         var onAction = new OpenApiOperation { Security = existing };
@@ -84,7 +84,7 @@ public class SwaggerTests
         new SecurityRequirementsOperationFilter().Apply(onAction, Context(Method(typeof(PlainController), "Get")));
         new SecurityRequirementsOperationFilter().Apply(onClass, Context(Method(typeof(SecuredController), "Open")));
 
-        Assert.Empty(onAction.Security);
+        Assert.Equal("Bearer", onAction.Security.Single().Single().Key.Reference.Id);
         Assert.Same(existing, onClass.Security);
     }
 
@@ -124,7 +124,7 @@ public class SwaggerTests
         string host = AppContext.BaseDirectory[..AppContext.BaseDirectory.LastIndexOf(Path.DirectorySeparatorChar + "bin")];
         string project = Path.Combine(host, Assembly.GetEntryAssembly().GetName().Name + ".csproj");
         string wwwroot = Path.Combine(host, "wwwroot");
-        File.WriteAllText(project, "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
+        File.WriteAllText(project, "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFrameworks>net10.0</TargetFrameworks></PropertyGroup></Project>");
         try
         {
             AutoConfig.Init();
@@ -141,7 +141,6 @@ public class SwaggerTests
         finally
         {
             File.Delete(project);
-            Thread.Sleep(200);
             if (Directory.Exists(wwwroot)) Directory.Delete(wwwroot, true);
         }
     }

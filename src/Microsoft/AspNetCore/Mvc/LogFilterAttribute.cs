@@ -10,8 +10,20 @@ namespace Microsoft.AspNetCore.Mvc
     /// <summary>
     /// MVC 日誌過濾屬性，用於記錄 API 請求和回應信息
     /// </summary>
-    public class LogFilterAttribute : ActionFilterAttribute
+    public class LogFilterAttribute : ActionFilterAttribute, IFilterFactory
     {
+        /// <summary>
+        /// 每個請求使用自己的實例，LogInfo 不在請求之間共用
+        /// </summary>
+        public bool IsReusable => false;
+
+        /// <summary>
+        /// 為請求建立此過濾器的副本
+        /// </summary>
+        /// <param name="serviceProvider">服務提供者</param>
+        /// <returns>過濾器副本</returns>
+        public IFilterMetadata CreateInstance(IServiceProvider serviceProvider) => (IFilterMetadata)MemberwiseClone();
+
         /// <summary>
         /// 日誌資訊，包含請求和回應的詳細資料
         /// </summary>
@@ -25,7 +37,7 @@ namespace Microsoft.AspNetCore.Mvc
         /// <returns>非同步任務</returns>
         public override async Task OnResultExecutionAsync(ResultExecutingContext context, ResultExecutionDelegate next)
         {
-            // Any failure while gathering details is reported in the response instead of being
+            // Any failure while gathering details is recorded in the log entry instead of being
             // thrown.
             try
             {
@@ -73,7 +85,7 @@ namespace Microsoft.AspNetCore.Mvc
                         PropExist((object)resultValue, "Code") &&
                         (resultValue?.Code == "200" ||
                          resultValue?.Code == "201") &&
-                        PropExist((object)resultValue, "AccessToken"))
+                        PropExist((object)resultValue, "Data"))
                     {
                         if (resultValue?.Data is Token token)
                         {
@@ -99,7 +111,7 @@ namespace Microsoft.AspNetCore.Mvc
                         PropExist((object)resultValue, "Status") &&
                         (resultValue?.Status == 200 ||
                          resultValue?.Status == 201) &&
-                        PropExist((object)resultValue, "AccessToken"))
+                        PropExist((object)resultValue, "Data"))
                     {
                         if (resultValue?.Data is Token token)
                         {
@@ -120,9 +132,6 @@ namespace Microsoft.AspNetCore.Mvc
                 // 發生異常時記錄錯誤信息
                 LogInfo.Code = "500";
                 LogInfo.Description = ex.Message;
-                // Replaces whatever the action produced, so the client receives the log details
-                // with code "500".
-                context.Result = new OkObjectResult(LogInfo);
             }
 
             // 繼續執行操作

@@ -30,9 +30,8 @@ namespace Rapid.ApiExtensions.Swagger
             XDocument docProj;
             using (StreamReader stream = new(csproj_path))
                 docProj = XDocument.Load(stream);
-            // Throws NullReferenceException when the project has no TargetFramework element, such
-            // as a multi-target project using TargetFrameworks, which stops all later steps.
-            _ = docProj.Root.Descendants("TargetFramework").FirstOrDefault().Value;
+            // A multi-target project using TargetFrameworks has no TargetFramework element.
+            _ = docProj.Root.Descendants("TargetFramework").FirstOrDefault()?.Value;
             // Ensure build of xml documentation file.
             {
                 // Only the first PropertyGroup without a Condition is used. If there is none, no
@@ -97,24 +96,22 @@ namespace Rapid.ApiExtensions.Swagger
             if (!File.Exists(path))
             {
                 var content = Resources.custom;
-                // These writes are not awaited, so the files may still be incomplete when Init
-                // returns.
-                File.WriteAllTextAsync(path, content);
+                File.WriteAllText(path, content);
                 var path2 = Path.Combine(folder_swagger, "custom.css.map");
                 var content2 = Resources.custom_css;
-                File.WriteAllTextAsync(path2, content2);
+                File.WriteAllText(path2, content2);
             }
             path = Path.Combine(folder_swagger, "redoc.css");
             if (!File.Exists(path))
             {
                 var content = Resources.redoc;
-                File.WriteAllTextAsync(path, content);
+                File.WriteAllText(path, content);
             }
             path = Path.Combine(folder_wwwroot, "index.html");
             if (!File.Exists(path))
             {
                 var content = Resources.index;
-                File.WriteAllBytesAsync(path, content);
+                File.WriteAllBytes(path, content);
             }
             // Editing: profiles\IIS Express\launchUrl; profiles\http\launchUrl; profiles\https\launchUrl; profiles\Docker\launchUrl.
             path = Path.Combine(host_path, "Properties", "launchSettings.json");

@@ -23,11 +23,11 @@ namespace Rapid.Extensions.Swagger
             bool any = enumerable.Any();
             if (any)
             {
-                var securityScheme = new OpenApiSecurityScheme() { };
+                var securityScheme = new OpenApiSecuritySchemeReference("Bearer", context.Document);
                 
-                // Any authorized action gets a fresh, empty security list, replacing whatever was
-                // set on the operation before.
-                operation.Security = new List<OpenApiSecurityRequirement>();
+                // Any authorized action requires the Bearer scheme, replacing whatever was set on the
+                // operation before.
+                operation.Security = new List<OpenApiSecurityRequirement> { new() { [securityScheme] = [] } };
             }
         }
     }
