@@ -35,7 +35,7 @@ namespace Microsoft.Extensions.DependencyInjection
 			ConfigurationManagement.SetConfiguration(configuration);
 
 			Rapid.ApiExtensions.Jwt.AuthenticationOptions authOptions = new Rapid.ApiExtensions.Jwt.AuthenticationOptions();
-			configuration.Bind("Authentication", authOptions);
+			configuration.Bind(Rapid.ApiExtensions.Jwt.AuthenticationOptions.SectionKey, authOptions);
 
 			// A missing JwtBearer section fails startup even when authentication would be
 			// disabled.

@@ -32,7 +32,7 @@ namespace Rapid.ApiExtensions.Jwt
 			// Reads configuration on every call, so settings are fetched per token issued.
 			IConfiguration configuration = ConfigurationManagement.GetConfiguration();
 			AuthenticationOptions options = new AuthenticationOptions();
-			configuration.Bind("Authentication", options);
+			configuration.Bind(AuthenticationOptions.SectionKey, options);
 
 			//将 payLoad 中的键值对转化为一组 Claims
 			Claim[] claims = payLoad.Select(m => new Claim(m.Key, m.Value)).ToArray();
@@ -52,7 +52,7 @@ namespace Rapid.ApiExtensions.Jwt
 					audience: options.JwtBearer.Audience,
 					claims: claims,
 					notBefore: now,
-					expires: now.AddSeconds((double)expireSeconds),
+					expires: now.AddSeconds(expireSeconds),
 					signingCredentials: signingCredentials
 			);
 
@@ -100,10 +100,9 @@ namespace Rapid.ApiExtensions.Jwt
 			//循环可用的 Claim，获取其中声明与泛型属性名称一致的值，为 T 实例赋值。
 			foreach (Claim claim in claims)
 			{
-				string claimType = claim.Type;
 				if (propertyNames.Contains(claim.Type))
 				{
-					PropertyInfo info = typeof(T).GetProperty(claimType);
+					PropertyInfo info = typeof(T).GetProperty(claim.Type);
 
 					Type type = info.PropertyType;
 					// Unwraps Nullable<T> so int? properties are parsed the same as int.
