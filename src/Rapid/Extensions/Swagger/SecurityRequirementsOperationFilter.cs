@@ -19,9 +19,8 @@ namespace Rapid.Extensions.Swagger
             var attributes = context.MethodInfo.GetCustomAttributes(true).OfType<AuthorizeAttribute>();
             // Attributes without a policy still add a null entry, so a bare Authorize is enough to
             // make the list non-empty.
-            var enumerable = attributes.Select(attr => attr.Policy).Distinct();
-            bool any = enumerable.Any();
-            if (any)
+            var policies = attributes.Select(attr => attr.Policy).Distinct();
+            if (policies.Any())
             {
                 var securityScheme = new OpenApiSecuritySchemeReference("Bearer", context.Document);
                 
